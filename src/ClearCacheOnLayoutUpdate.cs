@@ -17,6 +17,18 @@ namespace ClearCacheOnLayoutUpdate
         private const string TARGET_STRING = "Target";
         private const string FAULT_INFORMATION_MSG = "An error occurred in the ClearCacheOnLayoutUpdate plug-in.";
         private const string CUSTOM_ERROR_MSG = "Handling custom ClearCacheOnLayoutUpdate plug-in: {0}";
+        private readonly string serviceAddress = "https://customer-portal.example/Service1.svc";
+
+        public ClearCacheOnLayoutUpdate()
+        {
+        }
+
+        // Dynamics hands the step's configurations here; the unsecure one, where set, is the service's base address.
+        public ClearCacheOnLayoutUpdate(string unsecureConfig, string secureConfig)
+        {
+            if (!string.IsNullOrEmpty(unsecureConfig))
+                serviceAddress = unsecureConfig;
+        }
 
         public void Execute(IServiceProvider serviceProvider)
         {
@@ -56,17 +68,14 @@ namespace ClearCacheOnLayoutUpdate
                         string result="";
 
                         try{
-                            string URI = "https://customer-portal.example/Service1.svc"  +"/clearlayoutcache/uridata/";
+                            string URI = serviceAddress  +"/clearlayoutcache/uridata/";
                             HttpWebRequest httpWReq = (HttpWebRequest)HttpWebRequest.Create(new Uri(URI));  
                             httpWReq.Accept = "application/json";
                             httpWReq.ContentType = "application/json";
                             httpWReq.Method = "POST";  
                             httpWReq.KeepAlive = false;  
                             string postData =  json;  
-                            // ASCII encoding replaces any non-ASCII character with '?', so such
-                            // characters in the address or role code do not reach the service
-                            // intact.
-                            ASCIIEncoding encoding = new ASCIIEncoding();  
+                            UTF8Encoding encoding = new UTF8Encoding();  
                             byte[] data = encoding.GetBytes(postData);  
                             Stream newStream = httpWReq.GetRequestStream();  
                             // Send the data.  

@@ -22,26 +22,20 @@ namespace ClearCacheOnLayoutUpdate.Tests
             }
         }
 
-        private static Entity Record(string uridata, string rolecode)
-        {
-            Entity entity = new Entity("new_layout");
-            entity["new_uridata"] = uridata;
-            if (rolecode != null) entity["new_hiddenrolecode"] = rolecode;
-            return entity;
-        }
-
-        private static void Execute(string service, Entity target, Exception fault = null)
+        // A null uridata saves no Target; a null rolecode leaves that field out.
+        private static void Execute(string service, string uridata, string rolecode, Exception fault = null)
         {
             RemoteExecutionContext context = new RemoteExecutionContext();
-            if (target != null) context.InputParameters["Target"] = target;
+            Entity entity = new Entity("new_layout") { ["new_uridata"] = uridata };
+            if (rolecode != null) entity["new_hiddenrolecode"] = rolecode;
+            if (uridata != null) context.InputParameters["Target"] = entity;
             ServiceContainer services = new ServiceContainer();
             services.AddService(typeof(IPluginExecutionContext), context);
             services.AddService(typeof(IOrganizationServiceFactory), new Factory { Fault = fault });
             new ClearCacheOnLayoutUpdate(service, null).Execute(services);
         }
 
-        // Executes the plug-in against a listener on SERVICE; returns what was posted, or null.
-        private static string Posted(Entity target)
+        private static string Posted(string uridata, string rolecode)
         {
             using (HttpListener listener = new HttpListener())
             {
@@ -54,7 +48,7 @@ namespace ClearCacheOnLayoutUpdate.Tests
                     t.Result.Response.Close();
                     return request.HttpMethod + " " + request.Url.AbsolutePath + " " + body;
                 });
-                Execute(SERVICE, target);
+                Execute(SERVICE, uridata, rolecode);
                 return posted.Wait(500) ? posted.Result : null;
             }
         }
@@ -63,26 +57,26 @@ namespace ClearCacheOnLayoutUpdate.Tests
         public void PostsTheTaggedAddressAsJsonString()
         {
             Assert.Equal("POST /Service1.svc/clearlayoutcache/uridata/ \"https:\\/\\/contoso.crm.dynamics.com\\/XRMServices\\/2011\\/Organization.svc#RÔLE-7\"",
-                Posted(Record("https://contoso.crm.dynamics.com", "RÔLE-7")));
+                Posted("https://contoso.crm.dynamics.com", "RÔLE-7"));
         }
 
         [Theory]
         [InlineData("", "ROLE-7")]
         [InlineData("https://contoso.crm.dynamics.com", null)]
-        [InlineData(null, null)]
+        [InlineData(null, "ROLE-7")]
         public void PostsNothingWithoutBothFields(string uridata, string rolecode)
         {
-            Assert.Null(Posted(uridata == null ? null : Record(uridata, rolecode)));
+            Assert.Null(Posted(uridata, rolecode));
         }
 
         [Fact]
         public void SwallowsAFailedPostAndFailsTheSaveOnOtherErrors()
         {
-            Execute("http://127.0.0.1:1/Service1.svc", Record("https://contoso.crm.dynamics.com", "ROLE-7"));
+            Execute("http://127.0.0.1:1/Service1.svc", "https://contoso.crm.dynamics.com", "ROLE-7");
             Assert.Equal("An error occurred in the ClearCacheOnLayoutUpdate plug-in.", Assert.Throws<InvalidPluginExecutionException>(() =>
-                Execute(SERVICE, Record("", ""), new FaultException<OrganizationServiceFault>(new OrganizationServiceFault()))).Message);
+                Execute(SERVICE, "", "", new FaultException<OrganizationServiceFault>(new OrganizationServiceFault()))).Message);
             Assert.Equal("Handling custom ClearCacheOnLayoutUpdate plug-in: down", Assert.Throws<InvalidPluginExecutionException>(() =>
-                Execute(SERVICE, Record("", ""), new InvalidOperationException("down"))).Message);
+                Execute(SERVICE, "", "", new InvalidOperationException("down"))).Message);
         }
     }
 }

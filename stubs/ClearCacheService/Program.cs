@@ -15,11 +15,12 @@ namespace ClearCacheService
             listener.Prefixes.Add(prefix);
             listener.Start();
             Console.WriteLine("Listening on " + prefix);
+            string path = new Uri(prefix).AbsolutePath + "clearlayoutcache/uridata/";
             DataContractJsonSerializer ds = new DataContractJsonSerializer(typeof(String));
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
-                if (context.Request.HttpMethod == "POST" && context.Request.Url.AbsolutePath == new Uri(prefix).AbsolutePath + "clearlayoutcache/uridata/")
+                if (context.Request.HttpMethod == "POST" && context.Request.Url.AbsolutePath == path)
                 {
                     string uridata = (string)ds.ReadObject(context.Request.InputStream);
                     Console.WriteLine("Clear layout cache: " + uridata);

@@ -78,13 +78,21 @@ namespace ClearCacheOnLayoutUpdate
                             UTF8Encoding encoding = new UTF8Encoding();  
                             byte[] data = encoding.GetBytes(postData);  
                             Stream newStream = httpWReq.GetRequestStream();  
-                            // Send the data.  
-                            newStream.Write(data, 0, data.Length);  
-                            newStream.Close();  
-                            WebResponse webResponse = httpWReq.GetResponse();  
-                            Stream stream1 = webResponse.GetResponseStream();  
-                            StreamReader sr1 = new StreamReader(stream1);  
-                            result =  sr1.ReadToEnd();  
+                            try
+                            {
+                                // Send the data.  
+                                newStream.Write(data, 0, data.Length);  
+                            }
+                            finally
+                            {
+                                newStream.Close();  
+                            }
+                            using (WebResponse webResponse = httpWReq.GetResponse())
+                            {
+                                Stream stream1 = webResponse.GetResponseStream();  
+                                StreamReader sr1 = new StreamReader(stream1);  
+                                result =  sr1.ReadToEnd();  
+                            }
 
                     }catch(Exception ex){
                         result = ex.Message.ToString();

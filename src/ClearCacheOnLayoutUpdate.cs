@@ -87,7 +87,8 @@ namespace ClearCacheOnLayoutUpdate
                             {
                                 newStream.Close();  
                             }
-                            using (WebResponse webResponse = httpWReq.GetResponse())
+                            WebResponse webResponse = httpWReq.GetResponse();  
+                            using (webResponse)
                             {
                                 Stream stream1 = webResponse.GetResponseStream();  
                                 StreamReader sr1 = new StreamReader(stream1);  

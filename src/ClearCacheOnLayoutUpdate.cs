@@ -74,9 +74,8 @@ namespace ClearCacheOnLayoutUpdate
                             httpWReq.ContentType = "application/json";
                             httpWReq.Method = "POST";  
                             httpWReq.KeepAlive = false;  
-                            string postData =  json;  
                             UTF8Encoding encoding = new UTF8Encoding();  
-                            byte[] data = encoding.GetBytes(postData);  
+                            byte[] data = encoding.GetBytes(json);  
                             Stream newStream = httpWReq.GetRequestStream();  
                             try
                             {

@@ -95,7 +95,7 @@ namespace ClearCacheOnLayoutUpdate
                             }
 
                     }catch(Exception ex){
-                        result = ex.Message.ToString();
+                        result = ex.Message;
                     }
                     }
 
